@@ -165,6 +165,7 @@ namespace Ixbeza.PLCIInterface
             //check subscription is valid
             if (misses_ > 3 || fastVariable == null)
                 ReconnectSub(subscription);
+            fastVariable = subList_[subscription]; //read the subscription ReconnectSub put there
             try
             {
                 if (myDataAccessService_ != null)

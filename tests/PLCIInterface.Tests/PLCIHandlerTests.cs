@@ -88,5 +88,18 @@ namespace Ixbeza.PLCIInterface.Tests
             Assert.True(handler.Connect("127.0.0.1"));
             Assert.Equal(new object[] { 4, 5 }, handler.ReadVariableValues("recon"));
         }
+
+        [Fact]
+        public void Subscription_MissingMoreThanThreeReads_DeliversOnceWritten()
+        {
+            PLCIHandler handler = ConnectedHandler();
+            List<string> names = new List<string> { "GLOBAL0.missA", "GLOBAL0.missB" };
+            handler.Subscribe("miss", names);
+            for (int i = 0; i < 5; i++)
+                Assert.Null(handler.ReadVariableValues("miss"));
+
+            handler.WriteVariableValues(names, new List<object> { 8, 9 });
+            Assert.Equal(new object[] { 8, 9 }, handler.ReadVariableValues("miss"));
+        }
     }
 }
