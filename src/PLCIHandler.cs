@@ -50,7 +50,7 @@ namespace Ixbeza.PLCIInterface
             {
                 if (myPlci_ == null)
                     myPlci_ = new PhoenixContact.PlciDotNet.Plci();
-                myPlci_.Connect(ipAddress_, (ushort)41100, (ushort)2000);
+                myPlci_.Connect(ipAddress_, 41100, 2000);
                 myDataAccessService_ =
                     myPlci_.GetService<PhoenixContact.PlciDotNet.IDataAccessService>();
                 RepopulateSubscriptions();
@@ -142,10 +142,10 @@ namespace Ixbeza.PLCIInterface
         /// <returns></returns>
         public object ReadVariableValue(string variable)
         {
-            IList<string> variableNames_ = new List<string>() { variable };
-            IList<object> variableValues_ = ReadVariableValues(variableNames_);
-            if (variableValues_.Count > 0)
-                return variableValues_[0];
+            IList<string> variableNames = new List<string>() { variable };
+            IList<object> variableValues = ReadVariableValues(variableNames);
+            if (variableValues.Count > 0)
+                return variableValues[0];
             return null;
         }
 
@@ -201,9 +201,8 @@ namespace Ixbeza.PLCIInterface
                         myDataAccessService_.DestroySubscription(subList_[subscription]);
                 }
                 catch { }
-                Subscription sub;
-                sub = myDataAccessService_.CreateSubscription(varNames_[subscription]);
-                subList_[subscription] = sub;
+                subList_[subscription] =
+                    myDataAccessService_.CreateSubscription(varNames_[subscription]);
             }
         }
 
@@ -311,11 +310,11 @@ namespace Ixbeza.PLCIInterface
         private void DestroySubscriptions()
         {
             //Remove all Subscriptions
-            foreach (var k in subList_.Values)
+            foreach (var sub in subList_.Values)
             {
                 try
                 {
-                    myDataAccessService_.DestroySubscription(k);
+                    myDataAccessService_.DestroySubscription(sub);
                 }
                 catch { }
             }
