@@ -49,10 +49,7 @@ namespace Ixbeza.PLCIInterface
                 Type elemType = type.GetElementType();
                 IEnumerable objectArray = obj as IEnumerable;
 
-                string lastParentString = parent.Split('.').Last<string>();
-                int updatedBaseIndex =  baseIndex;
-
-                int i = updatedBaseIndex;
+                int i = baseIndex;
                 foreach (object item in objectArray)
                 {                    
                         newParent = parent + "[" + i.ToString() + "]";
@@ -139,14 +136,14 @@ namespace Ixbeza.PLCIInterface
             IList<string> variableNames, IList<object> variableValues)
         {
             int i = 0;
-            string parentPrefix;
+            string nameInParent;
 
             // Queue processing of structureLocationString of form e.g                      
             // abcStructs[1].structID or substruct.abcStructs[1].substruct2.somevar or etc..
             foreach (string name in variableNames)
             {              
-                parentPrefix = name.Replace(parentName + ".", ""); //Remove parent from string
-                obj = PopulateStructValue(obj, parentPrefix,
+                nameInParent = name.Replace(parentName + ".", ""); //Remove parent from string
+                obj = PopulateStructValue(obj, nameInParent,
                     variableValues != null ? variableValues[i] : null);                    
 
                 i++;
@@ -157,9 +154,9 @@ namespace Ixbeza.PLCIInterface
 
         private static int GetBaseIndex(FieldInfo fi)
         {
-            var baseindex = fi.GetCustomAttribute(typeof(BaseIndexAttribute));
-            if (baseindex != null)
-                return ((BaseIndexAttribute)baseindex).BaseIndex;
+            var attribute = fi.GetCustomAttribute<BaseIndexAttribute>();
+            if (attribute != null)
+                return attribute.BaseIndex;
             return 0;
         }
 
@@ -167,12 +164,12 @@ namespace Ixbeza.PLCIInterface
             object variableValue)
         {
             string[] subNames = variableName.Split('.');
-            string colNameNoIndex = subNames[0];
+            string colName = subNames[0];
             if (subNames.Length > 1)
             {
                 string toBeContinued = variableName.Substring(subNames[0].Length + 1);
 
-                if (colNameNoIndex.Contains('[')) // => structureArray
+                if (colName.Contains('[')) // => structureArray
                 {
                     string colNameOnly = variableName.Split('[')[0];
                     string colIndex = variableName.Substring(colNameOnly.Length);
@@ -196,7 +193,7 @@ namespace Ixbeza.PLCIInterface
 
             else if (subNames.Length == 1)
             {
-                if (colNameNoIndex.Contains('[')) // => structureArray
+                if (colName.Contains('[')) // => structureArray
                 {
                     string colNameOnly = variableName.Split('[')[0];
                     string colIndex = variableName.Substring(colNameOnly.Length);
@@ -208,7 +205,7 @@ namespace Ixbeza.PLCIInterface
                     SetValueAtIndex(objmember, colIndex, baseIndex, variableValue);
                 }
                 else                // => value
-                    obj.GetType().GetField(colNameNoIndex).SetValue(obj, variableValue);
+                    obj.GetType().GetField(colName).SetValue(obj, variableValue);
             }
 
             return obj;
